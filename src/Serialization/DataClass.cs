@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+using CutterProtocol2.Interfaces;
+
+namespace CutterProtocol2.Serialization
+{
+	/// <summary>
+	/// Serializes every public field in reflection order; each must be an IDataField with a
+	/// parameterless constructor.
+	/// </summary>
+	public class DataClass : IDataField
+	{
+		public byte[] GetData(IDataField parent, FieldInfo info)
+		{
+			List<byte> result = new List<byte>(256);
+
+			FieldInfo[] fields = GetType().GetFields();
+			foreach (FieldInfo fld in fields)
+			{
+				IDataField data = null;
+
+				try
+				{
+					data = (IDataField)fld.GetValue(this);
+				}
+				catch (Exception) { }
+
+				// Null fields are written as a default-constructed value so the byte layout stays
+				// fixed.
+				if (data == null)
+				{
+					Type type = fld.FieldType;
+					ConstructorInfo info2 = type.GetConstructor(new Type[0]);
+					object newVal = info2.Invoke(new object[0]);
+					data = (IDataField)newVal;
+				}
+
+				result.AddRange(data.GetData(this, fld));
+			}
+
+			return result.ToArray();
+		}
+		public int SetData(IDataField parent, FieldInfo info, byte[] data, int offset)
+		{
+			int length = offset;
+
+			FieldInfo[] fields = GetType().GetFields();
+			foreach (FieldInfo fld in fields)
+			{
+				try
+				{
+					IDataField val = (IDataField)fld.GetValue(this);
+					if (val == null)
+					{
+						object val2 = fld.FieldType.GetConstructor(new Type[0]).Invoke(new object[0]);
+						val = (IDataField)val2;
+						// Stores the new instance so later fields, such as array lengths, can read
+						// it.
+						fld.SetValue(this, val2);
+					}
+
+					length += val.SetData(this, fld, data, length);
+				}
+				catch (Exception) { }
+			}
+
+			return length - offset;
+		}
+	}
+}

@@ -575,7 +575,7 @@ namespace CutterProtocol2.Channel
 			// 139.
 			if (error == PacketParsingError.CorruptedData || error == PacketParsingError.IncomleteData)
 			{
-				if ((mErrorPackets & ErrorResponses.Send_Response_OnReceivedCRCCorrupted) != ErrorResponses.None)
+				if ((mErrorPackets & ErrorResponses.Corrupted) != ErrorResponses.None)
 				{
 					mCommunication.PushPacket(new Packet(device, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, id, 139, null));
 				}
@@ -650,7 +650,7 @@ namespace CutterProtocol2.Channel
 			switch (handled)
 			{
 				case ResponseType.DataError:
-					if ((mErrorPackets & ErrorResponses.Send_Response_RequestDataError) != ErrorResponses.None)
+					if ((mErrorPackets & ErrorResponses.DataError) != ErrorResponses.None)
 					{
 						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, 141, null));
 					}
@@ -664,13 +664,13 @@ namespace CutterProtocol2.Channel
 					}
 					break;
 				case ResponseType.TimeOut:
-					if ((mErrorPackets & ErrorResponses.Send_Response_SlotHandlingTimeout) != ErrorResponses.None)
+					if ((mErrorPackets & ErrorResponses.TimeOut) != ErrorResponses.None)
 					{
 						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, 144, null));
 					}
 					break;
 				case ResponseType.Unhandled:
-					if ((mErrorPackets & ErrorResponses.Send_Response_NotRecognised) != ErrorResponses.None)
+					if ((mErrorPackets & ErrorResponses.Unhandled) != ErrorResponses.None)
 					{
 						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, 137, null));
 					}

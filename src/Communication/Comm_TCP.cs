@@ -25,7 +25,7 @@ namespace CutterProtocol2.Communication {
         /// <summary>
         /// Default constructor, set the TCP details
         /// </summary>
-        public Comm_TCP(string host, ushort port): base() {
+        public Comm_TCP(string host, ushort port): base(0) {
             //Read loop will be initialised later
             mCallback=new AsyncCallback(ReadLoop);
             mHost=host;
@@ -35,7 +35,7 @@ namespace CutterProtocol2.Communication {
         /// <summary>
         /// Constructor for an accepted connection via listener
         /// </summary>
-        internal Comm_TCP(TcpClient client): base() {
+        internal Comm_TCP(TcpClient client): base(0) {
             //Copy the client and set its IO constants
             mClient=client;
             mReadResult=null;

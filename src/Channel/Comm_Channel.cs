@@ -594,7 +594,7 @@ namespace CutterProtocol2.Channel
 			Packet packet = null;
 			// All queued packets are drained on each event. Slot cleanup runs once, after the
 			// queue is empty.
-			while ((packet = mCommunication.PopPacket()) != null)
+			while ((packet = comm.PopPacket()) != null)
 			{
 				if (packet.IsRequest)
 				{

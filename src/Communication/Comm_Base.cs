@@ -395,9 +395,8 @@ namespace CutterProtocol2.Communication
 		private AsyncCallback mReceivedCallback;
 
 		/// <summary>
-		/// Runs subscribers on a pool thread via delegate BeginInvoke, so the reader is not
-		/// blocked. Delegate BeginInvoke requires a single target, so a multicast list makes it
-		/// throw, and that is reported through Error.
+		/// Runs subscribers on a pool thread, so the reader is not blocked. A failure to queue the
+		/// work is reported through Error.
 		/// </summary>
 		protected void _PacketReceivedAsync(Types.ICommunication comm)
 		{
@@ -406,7 +405,7 @@ namespace CutterProtocol2.Communication
 				if (mPacketReceived == null)
 					return;
 
-				mPacketReceived.BeginInvoke(comm, mReceivedCallback, null);
+				ThreadPool.QueueUserWorkItem(delegate { _PacketReceived(comm); });
 			}
 			catch (Exception ex)
 			{

@@ -119,9 +119,7 @@ namespace CutterProtocol2.Communication
 				Comm_TCPAccepted[] clients = Clients;
 				foreach (Comm_TCPAccepted client in clients)
 				{
-					// After the first failure the && short-circuits, so remaining clients skip
-					// this packet.
-					ret = ret && client.PushPacket(packet);
+					ret = client.PushPacket(packet) && ret;
 
 				}
 			}

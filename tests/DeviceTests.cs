@@ -29,10 +29,11 @@ namespace CutterProtocol2.Tests
 		{
 			mRequestHandlers[0x05] = delegate(Packet req, List<Packet> resps)
 			{
+				ResponseType result = Result;
+				resps.Add(req.MakeResponse(req.TargetDevice, 0x80, req.Data));
 				lock (Requests)
 					Requests.Add(req);
-				resps.Add(req.MakeResponse(req.TargetDevice, 0x80, req.Data));
-				return Result;
+				return result;
 			};
 			mResponseHandlers[0x05] = delegate(Packet resp, Packet req)
 			{

@@ -67,11 +67,11 @@ namespace CutterProtocol2.Channel
 		#region Async-Async
 		public AsyncResult SendRequestAsync(ushort target, byte request, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, null, timeout, retries);
+			return SendRequestAsync(target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, null, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ushort target, byte request, byte[] data, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, data, timeout, retries);
+			return SendRequestAsync(target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, data, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ushort target, ushort source, byte request, TimeSpan timeout, int retries)
 		{
@@ -84,11 +84,11 @@ namespace CutterProtocol2.Channel
 		}
 		public AsyncResult SendRequestAsync(ushort target, RouteFlags routeDir, byte request, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(target, Defines.Address_PCIWantThisPacket, routeDir, request, null, timeout, retries);
+			return SendRequestAsync(target, mMyAddress, routeDir, request, null, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ushort target, RouteFlags routeDir, byte request, byte[] data, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(target, Defines.Address_PCIWantThisPacket, routeDir, request, data, timeout, retries);
+			return SendRequestAsync(target, mMyAddress, routeDir, request, data, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ushort target, ushort source, RouteFlags routeDir, byte request, TimeSpan timeout, int retries)
 		{
@@ -138,11 +138,11 @@ namespace CutterProtocol2.Channel
 		#region Async-Handlers
 		public AsyncResult SendRequestAsync(ResponseHandler handler, ushort target, byte request, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(handler, target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, null, timeout, retries);
+			return SendRequestAsync(handler, target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, null, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ResponseHandler handler, ushort target, byte request, byte[] data, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(handler, target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, data, timeout, retries);
+			return SendRequestAsync(handler, target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, data, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ResponseHandler handler, ushort target, ushort source, byte request, TimeSpan timeout, int retries)
 		{
@@ -155,11 +155,11 @@ namespace CutterProtocol2.Channel
 		}
 		public AsyncResult SendRequestAsync(ResponseHandler handler, ushort target, RouteFlags routeDir, byte request, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(handler, target, Defines.Address_PCIWantThisPacket, routeDir, request, null, timeout, retries);
+			return SendRequestAsync(handler, target, mMyAddress, routeDir, request, null, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ResponseHandler handler, ushort target, RouteFlags routeDir, byte request, byte[] data, TimeSpan timeout, int retries)
 		{
-			return SendRequestAsync(handler, target, Defines.Address_PCIWantThisPacket, routeDir, request, data, timeout, retries);
+			return SendRequestAsync(handler, target, mMyAddress, routeDir, request, data, timeout, retries);
 		}
 		public AsyncResult SendRequestAsync(ResponseHandler handler, ushort target, ushort source, RouteFlags routeDir, byte request, TimeSpan timeout, int retries)
 		{
@@ -197,11 +197,11 @@ namespace CutterProtocol2.Channel
 		#region Send no response
 		public AsyncResult SendRequestNoResponse(ushort target, byte request)
 		{
-			return SendRequestNoResponse(target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, null);
+			return SendRequestNoResponse(target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, null);
 		}
 		public AsyncResult SendRequestNoResponse(ushort target, byte request, byte[] data)
 		{
-			return SendRequestNoResponse(target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, data);
+			return SendRequestNoResponse(target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, data);
 		}
 		public AsyncResult SendRequestNoResponse(ushort target, ushort source, byte request)
 		{
@@ -214,11 +214,11 @@ namespace CutterProtocol2.Channel
 		}
 		public AsyncResult SendRequestNoResponse(ushort target, RouteFlags routeDir, byte request)
 		{
-			return SendRequestNoResponse(target, Defines.Address_PCIWantThisPacket, routeDir, request, null);
+			return SendRequestNoResponse(target, mMyAddress, routeDir, request, null);
 		}
 		public AsyncResult SendRequestNoResponse(ushort target, RouteFlags routeDir, byte request, byte[] data)
 		{
-			return SendRequestNoResponse(target, Defines.Address_PCIWantThisPacket, routeDir, request, data);
+			return SendRequestNoResponse(target, mMyAddress, routeDir, request, data);
 		}
 		public AsyncResult SendRequestNoResponse(ushort target, ushort source, RouteFlags routeDir, byte request)
 		{
@@ -258,7 +258,7 @@ namespace CutterProtocol2.Channel
 		/// <returns>SyncResult.Ok if all fine</returns>
 		public SyncResult SendRequestSync(ushort target, byte request, TimeSpan timeout, int retries, out Packet resp)
 		{
-			return SendRequestSync(target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, null, timeout, retries, out resp);
+			return SendRequestSync(target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, null, timeout, retries, out resp);
 		}
 		/// <summary>
 		/// Sends a message and waits for response
@@ -272,7 +272,7 @@ namespace CutterProtocol2.Channel
 		/// <returns>SyncResult.Ok if all fine</returns>
 		public SyncResult SendRequestSync(ushort target, byte request, byte[] data, TimeSpan timeout, int retries, out Packet resp)
 		{
-			return SendRequestSync(target, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, request, data, timeout, retries, out resp);
+			return SendRequestSync(target, mMyAddress, Defines.RouteFlags_OriginAndTerminationResponses, request, data, timeout, retries, out resp);
 		}
 		public SyncResult SendRequestSync(ushort target, ushort source, byte request, TimeSpan timeout, int retries, out Packet resp)
 		{
@@ -284,11 +284,11 @@ namespace CutterProtocol2.Channel
 		}
 		public SyncResult SendRequestSync(ushort target, RouteFlags routeDir, byte request, TimeSpan timeout, int retries, out Packet resp)
 		{
-			return SendRequestSync(target, Defines.Address_PCIWantThisPacket, routeDir, request, null, timeout, retries, out resp);
+			return SendRequestSync(target, mMyAddress, routeDir, request, null, timeout, retries, out resp);
 		}
 		public SyncResult SendRequestSync(ushort target, RouteFlags routeDir, byte request, byte[] data, TimeSpan timeout, int retries, out Packet resp)
 		{
-			return SendRequestSync(target, Defines.Address_PCIWantThisPacket, routeDir, request, data, timeout, retries, out resp);
+			return SendRequestSync(target, mMyAddress, routeDir, request, data, timeout, retries, out resp);
 		}
 		public SyncResult SendRequestSync(ushort target, ushort source, RouteFlags routeDir, byte request, TimeSpan timeout, int retries, out Packet resp)
 		{

@@ -242,6 +242,23 @@ namespace CutterProtocol2.Tests
 		}
 
 		[Fact]
+		public void GoodPacketAfterACorruptOneIsDelivered()
+		{
+			Comm_TCP client;
+			using (Socket device = AcceptRaw(47133, out client))
+			{
+				List<Packet> got = Net.Collect(client);
+				byte[] bytes = new byte[28];
+				CorruptData().CopyTo(bytes, 0);
+				PacketTests.sSample.CopyTo(bytes, 14);
+				device.Send(bytes);
+				Assert.True(Net.WaitFor(() => got.Count == 1));
+				Assert.True(got[0].Compare(PacketTests.Sample()));
+				client.Stop();
+			}
+		}
+
+		[Fact]
 		public void KeepAliveStopsAnIdleLink()
 		{
 			using (Peer peer = new Peer(47132))

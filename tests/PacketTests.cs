@@ -64,6 +64,31 @@ namespace CutterProtocol2.Tests
 		}
 
 		[Fact]
+		public void DataLongerThan255BytesIsRefused()
+		{
+			Assert.Equal(255, new Packet(1, 2, RouteFlags.Route_Up, 0, 5, new byte[255]).DataLength);
+			Assert.Throws<ArgumentException>(() => new Packet(1, 2, RouteFlags.Route_Up, 0, 5, new byte[256]));
+		}
+
+		[Fact]
+		public void RetargetedPacketStillParses()
+		{
+			Packet p = Sample();
+			p.TargetDevice = 0x0304;
+			Packet back;
+			Assert.Equal(PacketParsingError.Ok, Parse(p.CompletePacket, out back));
+			Assert.Equal(0x0304, back.TargetDevice);
+		}
+
+		[Fact]
+		public void CompareCanIgnoreTheId()
+		{
+			Packet other = new Packet(0x0102, 0xFFF0, RouteFlags.Route_Up, 6, 0x10, new byte[] { 1, 2, 3 });
+			Assert.True(Sample().Compare(other, true));
+			Assert.False(Sample().Compare(other));
+		}
+
+		[Fact]
 		public void CrcCheckValues()
 		{
 			byte[] check = Encoding.ASCII.GetBytes("123456789");

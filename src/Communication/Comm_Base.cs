@@ -665,7 +665,7 @@ namespace CutterProtocol2.Communication
 			mBytes.AddRange(data);
 
 			// Parses as many complete packets as the buffer holds; stops at the first incomplete
-			// or bad one.
+			// one.
 			while (ProcessNextPacket()) {}
 		}
 
@@ -696,15 +696,15 @@ namespace CutterProtocol2.Communication
 				return false;
 			case Types.PacketParsingError.CorruptedHeader:
 				_InputError(result, device, id);
-				// Only the bytes the parser read are dropped, then parsing stops until more data
-				// arrives, even if a valid packet follows in the buffer.
+				// Only the bytes the parser read are dropped, then parsing goes on with a packet
+				// that may follow in the buffer.
 				mBytes.RemoveRange(0, (int)stream.Position);
-				return false;
+				return true;
 			case Types.PacketParsingError.CorruptedData:
 				_InputError(result, device, id);
 				_MalformedPacket(this, packet);
 				mBytes.RemoveRange(0, (int)stream.Position);
-				return false;
+				return true;
 			case Types.PacketParsingError.Ok:
 				// Bytes are removed before pushing so a subscriber that reenters cannot see this
 				// packet twice in the buffer.

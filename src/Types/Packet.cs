@@ -121,9 +121,9 @@ namespace CutterProtocol2.Types
             if (data != null && dataLength > 0)
                 packetLen += dataLength + 1;
 
-            // 0x100 passes this check, but byte 8 then stores (byte)256 = 0.
-            if (dataLength > 0x100)
-                throw new ArgumentException("Data cannot be longer than 256 bytes!", "dataLength");
+            // Byte 8 holds the length, so at most 255 data bytes fit.
+            if (dataLength > 0xFF)
+                throw new ArgumentException("Data cannot be longer than 255 bytes!", "dataLength");
 
             mPacket = new byte[packetLen];
 
@@ -187,12 +187,13 @@ namespace CutterProtocol2.Types
                 return false;
 
             // Bytes from index 4 onward are compared first, then the signature and target bytes.
-            // Only byte 6 (flags and ID) is skipped when ignoreId is set.
+            // Byte 6 (flags and ID) and byte 9 (the header CRC, which covers the ID) are skipped
+            // when ignoreId is set.
             for (int i = 4; i < len; i++)
             {
                 if (mPacket[i] != p.mPacket[i])
                 {
-                    if (!ignoreId || i != 6)
+                    if (!ignoreId || (i != 6 && i != 9))
                     {
                         return false;
                     }
@@ -366,12 +367,12 @@ namespace CutterProtocol2.Types
                 return (UInt16)(mPacket[2] + (mPacket[3] << 8));
             }
 
-            // This setter does not recompute the header CRC, so byte 9 no longer matches after a
-            // change.
+            // The header CRC is recomputed as in SetID.
             set
             {
                 mPacket[2] = (byte)(value & 0xFF);
                 mPacket[3] = (byte)((value & 0xFF00) >> 8);
+                mPacket[9] = Crc8.Get(mPacket, 0, 9);
             }
         }
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using CutterProtocol2.Communication;
 using CutterProtocol2.Types;
@@ -78,6 +79,27 @@ namespace CutterProtocol2.Tests
 			{
 				device.Stop();
 				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void RequestSentRightAfterConnectingIsAnswered()
+		{
+			using (Peer peer = new Peer(47114))
+			{
+				peer.Answer = p => p.MakeResponse(p.TargetDevice, 0x80, null);
+				// Each next client connects and sends while the listener still waits here for
+				// the one before.
+				peer.Listener.AcceptClient += delegate(Comm_TCPAccepted c) { System.Threading.Thread.Sleep(100); return true; };
+				for (int i = 0; i < 10; i++)
+				{
+					Comm_Base c = new CommInfo("127.0.0.1", 47114).CreateCommunication();
+					c.Start();
+					Assert.True(c.WaitForConnection(TimeSpan.FromSeconds(5)));
+					Packet resp;
+					Assert.Equal(SyncResult.Ok, c.GetChannel().SendRequestSync(0x0102, 0x05, TimeSpan.FromSeconds(2), 0, out resp));
+					c.Stop();
+				}
 			}
 		}
 

@@ -27,7 +27,6 @@ namespace CutterProtocol2.Tests
 			Comm_TCP c = (Comm_TCP)new CommInfo("127.0.0.1", port).CreateCommunication();
 			Assert.True(c.Start());
 			Assert.True(c.WaitForConnection(TimeSpan.FromSeconds(5)));
-			Assert.True(WaitFor(() => c.IsConnected));
 			return c;
 		}
 

@@ -137,10 +137,10 @@ namespace CutterProtocol2.Communication {
 
                 //If connected, let the thread waiting for connection continue
                 if (mClient.Connected) {
-                    // Signal before the state change and read start, so WaitConnect callers are
-                    // released as soon as the link is up.
-                    mConnected.Set();
+                    // Signal after the state change, so WaitConnect callers that send at once find
+                    // the link connected.
                     State=ConnectionState.Connected;
+                    mConnected.Set();
                     BeginRead();
                 }
                 else {

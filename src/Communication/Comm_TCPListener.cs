@@ -174,6 +174,10 @@ namespace CutterProtocol2.Communication
 						// still removed via its Disconnected path.
 						mClients.Add(tcpClient);
 					}
+					// Reading starts in the client's constructor, so a packet may have come
+					// before the handlers were hooked.
+					if (tcpClient.PacketAvailable)
+						acc_PacketReceived(tcpClient);
 
 					try
 					{

@@ -11,19 +11,14 @@ namespace CutterProtocol2.Tests
 		[Fact]
 		public void HandlerPopsFromTheAcceptedClientAndRepliesOnIt()
 		{
-			ICommunication from = null;
 			using (Peer peer = new Peer(47110))
 			{
-				peer.Answer = delegate(Packet p)
-				{
-					from = peer.Listener.Clients[0];
-					return p.MakeResponse(p.TargetDevice, 0x80, p.Data);
-				};
+				peer.Answer = p => p.MakeResponse(p.TargetDevice, 0x80, p.Data);
 				List<Packet> got = Net.Collect(peer.Client);
 				Assert.True(peer.Client.PushPacket(PacketTests.Sample()));
 				Assert.True(Net.WaitFor(() => Net.Count(got, p => p.Request == 0x80) == 1));
 				Assert.True(peer.Received[0].Compare(PacketTests.Sample()));
-				Assert.Same(peer.Listener.Clients[0], from);
+				Assert.Same(peer.Listener.Clients[0], peer.From);
 				Assert.Equal(new byte[] { 1, 2, 3 }, got[0].Data);
 			}
 		}
@@ -42,10 +37,9 @@ namespace CutterProtocol2.Tests
 				Assert.True(Net.WaitFor(() => accepted == 1));
 				Comm_TCP second = (Comm_TCP)new CommInfo("127.0.0.1", 47111).CreateCommunication();
 				Assert.True(second.Start());
-				Assert.True(Net.WaitFor(() => !second.IsConnected && lost == 1));
+				Assert.True(Net.WaitFor(() => second.State == ConnectionState.Disconnected && lost == 1 && listener.Clients.Length == 1));
 				Assert.Equal(2, accepted);
 				Assert.True(first.IsConnected);
-				Assert.Single(listener.Clients);
 
 				first.Stop();
 				Assert.True(Net.WaitFor(() => lost == 2 && listener.Clients.Length == 0));

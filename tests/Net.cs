@@ -63,12 +63,14 @@ namespace CutterProtocol2.Tests
 		public Comm_TCP Client;
 		public List<Packet> Received = new List<Packet>();
 		public Func<Packet, Packet> Answer;
+		public ICommunication From;
 
 		public Peer(ushort port)
 		{
 			Listener = (Comm_TCPListener)new CommInfo(port).CreateCommunication();
 			Listener.PacketReceived += delegate(ICommunication c)
 			{
+				From = c;
 				Packet p;
 				while ((p = c.PopPacket()) != null)
 				{

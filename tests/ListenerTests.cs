@@ -87,9 +87,7 @@ namespace CutterProtocol2.Tests
 				peer.Listener.AcceptClient += delegate(Comm_TCPAccepted c) { System.Threading.Thread.Sleep(100); return true; };
 				for (int i = 0; i < 10; i++)
 				{
-					Comm_Base c = new CommInfo("127.0.0.1", 47114).CreateCommunication();
-					c.Start();
-					Assert.True(c.WaitForConnection(TimeSpan.FromSeconds(5)));
+					Comm_TCP c = Net.Connect(47114);
 					Packet resp;
 					Assert.Equal(SyncResult.Ok, c.GetChannel().SendRequestSync(0x0102, 0x05, TimeSpan.FromSeconds(2), 0, out resp));
 					c.Stop();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Threading;
 using CutterProtocol2.Channel;
@@ -53,6 +54,15 @@ namespace CutterProtocol2.Tests
 		{
 			Packet resp;
 			Assert.Equal(SyncResult.Disconnected, new CommInfo("127.0.0.1", 47122).CreateCommunication().GetChannel().SendRequestSync(0x0102, 0x05, cSecond, 0, out resp));
+		}
+
+		[Fact]
+		public void ChannelRefusedForANullCommunicationIsFinalizedQuietly()
+		{
+			// Finalizing the half-built channel must not kill the test host.
+			Assert.IsType<ArgumentNullException>(Assert.ThrowsAny<Exception>(() => Activator.CreateInstance(typeof(Comm_Channel), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { null }, null)).InnerException);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
 		}
 
 		[Fact]

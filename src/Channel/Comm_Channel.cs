@@ -326,6 +326,7 @@ namespace CutterProtocol2.Channel
 			}
 
 			resp = gg.GetResponse();
+			gg.Close();
 
 
 			return SyncResult.Ok;
@@ -514,12 +515,13 @@ namespace CutterProtocol2.Channel
 
 		/// <summary>
 		/// The channel hooks the communication events here and unhooks them in Dispose. A null
-		/// communication object is refused.
+		/// communication object is refused, and the refused object is never finalized.
 		/// </summary>
 		internal Comm_Channel(ICommunication comm)
 		{
 			if (comm == null)
 			{
+				GC.SuppressFinalize(this);
 				throw new ArgumentNullException("Comm");
 			}
 

@@ -59,6 +59,14 @@ namespace CutterProtocol2.Channel
         }
 
         /// <summary>
+        /// Releases the wait handle once the response was taken; nothing sets it after that.
+        /// </summary>
+        internal void Close()
+        {
+            mEvent.Close();
+        }
+
+        /// <summary>
         /// Called from device (communication channel) to define the response packet and signal the locks (Wait() and GetResponse())
         /// </summary>
         /// <param name="response">New response packet</param>

@@ -116,7 +116,8 @@ namespace CutterProtocol2.Channel
 
                 // When the slot's timeout has elapsed, the timer is restarted, and the packet is
                 // either re-queued for another attempt or the slot is cleared once its retries are
-                // used up.
+                // used up. The ID is cleared only while this slot still holds it, as a response
+                // may have freed it for a new request already.
                 if (!slot.Valid()) 
                 {
                     slot.Start();
@@ -126,7 +127,11 @@ namespace CutterProtocol2.Channel
                     else
                     {
                         slot.Stop();
-                        ClearSlot(id);
+                        lock (mSlots)
+                        {
+                            if (mSlots[id] == slot)
+                                ClearSlot(id);
+                        }
                     }
                 }
             }

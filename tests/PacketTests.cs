@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using CutterProtocol2.CRC;
 using CutterProtocol2.Communication;
@@ -109,6 +110,8 @@ namespace CutterProtocol2.Tests
 		public void ParserSkipsGarbageAndReadsWhatWasWritten()
 		{
 			FlowStream s = new FlowStream(64);
+			// A reader made while the stream is empty reads what is written later.
+			BinaryReader reader = new BinaryReader(s);
 			s.Write(new byte[] { 0x00, 0x36, 0x11 }, 0, 3);
 			Assert.True(StreamParser.WritePacket(s, Sample()));
 			Packet p;
@@ -116,6 +119,8 @@ namespace CutterProtocol2.Tests
 			Assert.Equal(PacketParsingError.Ok, StreamParser.ReadPacket(s, out p, out device));
 			Assert.Equal(sSample, p.CompletePacket);
 			Assert.Equal(0xFFF0, device);
+			s.Write(new byte[] { 7 }, 0, 1);
+			Assert.Equal(7, reader.ReadByte());
 		}
 
 		[Fact]

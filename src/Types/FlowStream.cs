@@ -15,8 +15,8 @@ namespace CutterProtocol2.Types
 		}
 		public override bool CanRead
 		{
-			// Reports readable only while bytes are queued.
-			get { return Length > 0; }
+			// Always readable; Read returns zero while no bytes are queued.
+			get { return true; }
 		}
 		public override bool CanSeek
 		{

@@ -433,8 +433,8 @@ namespace CutterProtocol2.Types
         internal void SetID(byte id)
         {
             // The route flags are kept, the 6-bit ID is replaced, and the header CRC is recomputed
-            // so that the packet still validates. The data CRC, which also covers byte 6, is not
-            // recomputed.
+            // so that the packet still validates. The data CRC needs no change: it runs over the
+            // header and its CRC, which leave a zero remainder, so it equals the data's own CRC.
             mPacket[6] &= 0xC0;
             mPacket[6] |= (byte)(id & 0x3F);
             mPacket[9] = Crc8.Get(mPacket, 0, 9);

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using CutterProtocol2.Serialization;
 using Xunit;
 
@@ -52,6 +54,9 @@ namespace CutterProtocol2.Tests
 			Assert.Equal(5, (int)back.Items[2].A);
 			Assert.Equal(9, (int)back.Pair[1].A);
 			Assert.Equal(10, (int)back.Pair[1].B);
+
+			// Data cut short in the last field is refused, not read into a partial object.
+			Assert.Throws<ArgumentException>(() => Serializer.Deserialize(typeof(Record), bytes.Take(bytes.Length - 1).ToArray()));
 		}
 	}
 }

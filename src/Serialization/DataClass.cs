@@ -63,7 +63,11 @@ namespace CutterProtocol2.Serialization
 
 					length += val.SetData(this, fld, data, length);
 				}
-				catch (Exception) { }
+				catch (Exception ex)
+				{
+					// A field that cannot be read fails the whole object instead of leaving it partial.
+					throw new ArgumentException("Field " + fld.Name + " could not be read!", "data", ex);
+				}
 			}
 
 			return length - offset;

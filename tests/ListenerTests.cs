@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using CutterProtocol2.Communication;
 using CutterProtocol2.Types;
 using Xunit;
@@ -84,7 +85,8 @@ namespace CutterProtocol2.Tests
 				peer.Answer = p => p.MakeResponse(p.TargetDevice, 0x80, null);
 				// Each next client connects and sends while the listener still waits here for
 				// the one before.
-				peer.Listener.AcceptClient += delegate(Comm_TCPAccepted c) { System.Threading.Thread.Sleep(100); return true; };
+				int accepted = 0;
+				peer.Listener.AcceptClient += delegate(Comm_TCPAccepted c) { System.Threading.Thread.Sleep(100); accepted++; return true; };
 				for (int i = 0; i < 10; i++)
 				{
 					Comm_TCP c = Net.Connect(47114);
@@ -92,6 +94,10 @@ namespace CutterProtocol2.Tests
 					Assert.Equal(SyncResult.Ok, c.GetChannel().SendRequestSync(0x0102, 0x05, TimeSpan.FromSeconds(2), 0, out resp));
 					c.Stop();
 				}
+
+				// A client that is gone before it is accepted leaves the list as well.
+				new TcpClient("127.0.0.1", 47114).Close();
+				Assert.True(Net.WaitFor(() => accepted == 11 && peer.Listener.Clients.Length == 1));
 			}
 		}
 

@@ -73,7 +73,11 @@ namespace CutterProtocol2.Communication
 
 			try
 			{
-				mListener.Stop();
+				// The field is cleared first, so the pending accept that stopping completes is
+				// not armed again.
+				TcpListener listener = mListener;
+				mListener = null;
+				listener.Stop();
 			}
 			catch (Exception ex)
 			{
@@ -178,6 +182,9 @@ namespace CutterProtocol2.Communication
 					// before the handlers were hooked.
 					if (tcpClient.PacketAvailable)
 						acc_PacketReceived(tcpClient);
+					// A client lost before its Disconnected handler was hooked is removed here.
+					if (!tcpClient.IsConnected)
+						acc_Disconnected(tcpClient);
 
 					try
 					{

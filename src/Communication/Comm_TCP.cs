@@ -186,9 +186,8 @@ namespace CutterProtocol2.Communication {
             bool tSent=true;
             try {
                 if (mClient!=null) {
-                    if (mClient.Connected) {
-                        mClient.Close();
-                    }
+                    // Closed even when the link is already down, to release its socket.
+                    mClient.Close();
                     mClient=null;
                 }
             }

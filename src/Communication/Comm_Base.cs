@@ -389,7 +389,7 @@ namespace CutterProtocol2.Communication
 		private volatile Queue<Types.Packet> mTxPackets = new Queue<Types.Packet>();
 
 		private volatile object mRxLock = new object();
-		private volatile object mTxLock = new object();
+		protected volatile object mTxLock = new object();
 		private volatile object mUpdateKeepAliveLock = new object();
 
 		private AsyncCallback mReceivedCallback;

@@ -23,7 +23,7 @@ namespace CutterProtocol2.Communication
         private bool            mHalfDuplex;
         /// <summary>
         /// Set by the DataReceived handler for the duration of a read, which runs on a serial-port
-        /// thread, and read by SendPackets.
+        /// thread, and read by SendPackets. Both take the send lock, so no send runs during a read.
         /// </summary>
         private bool            mReading;
 
@@ -366,7 +366,8 @@ namespace CutterProtocol2.Communication
             {
                 try
                 {
-                    mReading = true;
+                    lock (mTxLock)
+                        mReading = true;
 
                     // The loop repeats until the input buffer is drained, because more bytes can
                     // arrive while a chunk is being processed.
@@ -376,14 +377,13 @@ namespace CutterProtocol2.Communication
                         _DataRead(toRead);
 
                         byte[] data = new byte[toRead];
-                        // The return value of Read is not checked, so data always has length
-                        // toRead even if fewer bytes were read.
-                        mPort.Read(data, 0, toRead);
+                        // Read may return fewer bytes than asked for; only those are processed.
+                        Array.Resize(ref data, mPort.Read(data, 0, toRead));
 
                         _ProcessData(data);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex) { _Exception(ex); }
             }
             finally
             {
@@ -391,7 +391,8 @@ namespace CutterProtocol2.Communication
                 // blocked.
                 mReading = false;
                 if (mHalfDuplex)
-                    SendPackets();
+                    lock (mTxLock)
+                        SendPackets();
             }
         }
 
@@ -414,7 +415,7 @@ namespace CutterProtocol2.Communication
                 // open afterwards. Any exception excludes the port.
                 try
                 {
-                    SerialPort p = new SerialPort(port, 57600, Parity.None, 8, StopBits.One);
+                    using SerialPort p = new SerialPort(port, 57600, Parity.None, 8, StopBits.One);
                     p.Open();
                     p.Write("hello");
                     bool ok = p.IsOpen;
@@ -502,8 +503,9 @@ namespace CutterProtocol2.Communication
                 {
                     SerialPort p = new SerialPort(port, baudRate, Parity.None, 8, StopBits.One);
                     p.Open();
-                    p.Write(requestPacket, 0, requestPacket.Length);
+                    // Listed before writing, so that a port whose write fails is closed too.
                     queried.Add(p);
+                    p.Write(requestPacket, 0, requestPacket.Length);
                 }
                 catch (Exception) { }
             }

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Reflection;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using CutterProtocol2.Channel;
 using CutterProtocol2.Communication;

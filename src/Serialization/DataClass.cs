@@ -65,7 +65,8 @@ namespace CutterProtocol2.Serialization
 				}
 				catch (Exception ex)
 				{
-					// A field that cannot be read fails the whole object instead of leaving it partial.
+					// A field that cannot be read fails the whole object instead of leaving it
+					// partial.
 					throw new ArgumentException("Field " + fld.Name + " could not be read!", "data", ex);
 				}
 			}

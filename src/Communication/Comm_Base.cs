@@ -12,8 +12,8 @@ namespace CutterProtocol2.Communication
 	public abstract class Comm_Base : Types.ICommunication
 	{
 		/// <summary>
-		/// The protection argument is not used here. The callback delegate is created once so each
-		/// async raise reuses it.
+		/// The protection argument is not used here. The EndInvoke callback is created once; the
+		/// async raise queues its work on the thread pool and does not use it.
 		/// </summary>
 		internal Comm_Base (int protection)
 		{

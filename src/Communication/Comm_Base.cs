@@ -546,7 +546,7 @@ namespace CutterProtocol2.Communication
 		public void UpdateKeepAlive()
 		{
 			lock (mUpdateKeepAliveLock)
-				mLastTime = DateTime.UtcNow.ToUniversalTime();
+				mLastTime = DateTime.UtcNow;
 		}
 		
 		/// <summary>
@@ -560,10 +560,8 @@ namespace CutterProtocol2.Communication
 				if (mKeepAlive == TimeSpan.Zero)
 					return false;
 				
-				var t = DateTime.UtcNow;
-				
 				// Equal to the limit still counts as alive.
-				if (t.ToUniversalTime().Subtract(mLastTime) <= mKeepAlive)
+				if (DateTime.UtcNow.Subtract(mLastTime) <= mKeepAlive)
 					return false;
 			}
 			
@@ -671,8 +669,8 @@ namespace CutterProtocol2.Communication
 
 		private bool ProcessNextPacket()
 		{
-			// Fewer than 10 bytes are never parsed; the buffer waits for more data.
-			if (mBytes.Count < 10)
+			// Fewer bytes than a header are never parsed; the buffer waits for more data.
+			if (mBytes.Count < Types.Packet.cPacketHeaderSize)
 				return false;
 
 			// The parser works on a copy, so the buffer changes only in the switch below, using

@@ -90,19 +90,18 @@ namespace CutterProtocol2.Communication
 			packet = null;
 
 			// Wait for header being read in its entire length
-			body = null;
-			header = new byte[10];
+			header = new byte[Packet.cPacketHeaderSize];
 			Array.Copy(Packet.sPacketHeader, header, Packet.sPacketHeader.Length);
 			if (!FindNextHeader(stream))
 			{
 				return PacketParsingError.NoData;
 			}
 
-			if ((body = ReadBody(stream, 8)) == null)
+			if ((body = ReadBody(stream, Packet.cPacketHeaderNoSignatureSize)) == null)
 			{
 				return PacketParsingError.IncomleteHeader;
 			}
-			Array.Copy(body, 0, header, 2, body.Length);
+			Array.Copy(body, 0, header, Packet.cPacketSignatureSize, body.Length);
 
 			// The CRC-8 covers header bytes 0-8 including the marker.
 			if (Crc8.Get(header, 0, 9) != header[9])

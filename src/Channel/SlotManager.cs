@@ -166,7 +166,6 @@ namespace CutterProtocol2.Channel
             if (response.ID >= mSlotCount)
                 return false;
 
-            bool handled;
             lock (mSlots)
             {
                 if (mSlots[response.ID] == null)
@@ -174,16 +173,15 @@ namespace CutterProtocol2.Channel
 
                 // Assure M2M Response is for Proper Source
                 if (response.TargetDevice != mSlots[response.ID].GetPacket().SourceDevice &&
-                    response.TargetDevice != 0xFFFF)
+                    response.TargetDevice != SpecialAddress.BroadCast)
                     return false;
 
                 mSlots[response.ID].HandleResponse(response);
                 // The slot is freed right after dispatch, so the ID can be reused. A second
                 // response with the same ID is then rejected.
                 ClearSlot(response.ID);
-                handled = true;
             }
-            return handled;
+            return true;
         }
 
         #endregion

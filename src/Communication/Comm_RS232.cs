@@ -448,11 +448,11 @@ namespace CutterProtocol2.Communication
                 {
                     try
                     {
-                        string lower = file.Name;
+                        string lower = file.Name.ToLower();
 
                         // Only device names containing "ttys" or "ttyusb" (case-insensitive) are
                         // added. Full paths are used, and duplicates are skipped.
-                        if (lower.ToLower().Contains("ttys") || lower.ToLower().Contains("ttyusb"))
+                        if (lower.Contains("ttys") || lower.Contains("ttyusb"))
                         {
                             if (!found.Contains(file.FullName))
                                 found.Add(file.FullName);
@@ -488,9 +488,9 @@ namespace CutterProtocol2.Communication
 
             // Request packet
             ushort id = 0;
-            // The packet targets address 0 (identification), with source 0xFFF0 (PC), both route
-            // flags set, ID 0, and request code 2.
-            Packet request = new Packet(0, 0xFFF0, (RouteFlags)0xC0, 0, 2, null);
+            // The packet targets the identification address from the PC, with both route flags
+            // set, ID 0, and request code 2.
+            Packet request = new Packet(SpecialAddress.Identification, SpecialAddress.PC, RouteFlags.Route_Both, 0, 2, null);
             byte[] requestPacket = request.CompletePacket;
 
             // Responses received
@@ -543,11 +543,11 @@ namespace CutterProtocol2.Communication
                     {
                         serial.ReadTimeout = 500;
 
-                        // A device is accepted only if the reply parses with result 0, has code
-                        // 0x80 and ID 0, reports a non-zero id, and carries data. That data is
-                        // taken as the device name.
-                        if (StreamParser.ReadPacket(serial.BaseStream, out request, out id) == 0 && 
-                            request != null && (request.Request == 0x80) && (request.ID == 0) && id != 0 && 
+                        // A device is accepted only if the reply parses, has code STAT_OK and
+                        // ID 0, reports a non-zero id, and carries data. That data is taken as the
+                        // device name.
+                        if (StreamParser.ReadPacket(serial.BaseStream, out request, out id) == PacketParsingError.Ok && 
+                            request != null && (request.Request == (byte)GlobalDefinitons.STAT_OK) && (request.ID == 0) && id != 0 && 
                             (request.Data != null))
                         {
                             result.Add(new SerialDeviceInfo(serial.PortName, TextUtils.AsciiToString(request.Data), id));

@@ -46,16 +46,16 @@ namespace CutterProtocol2.Channel
 		/// </summary>
 		protected static void InitializeRetryDict()
 		{
-			mRetryOnError.Add(128 + 6, false); //Ignore
-			mRetryOnError.Add(128 + 7, false); //Ignore
-			mRetryOnError.Add(128 + 8, false); //Ignore
-			mRetryOnError.Add(128 + 9, false); //Ignore
-			mRetryOnError.Add(128 + 10, false); //Ignore
-			mRetryOnError.Add(128 + 11, true); //Retry (dont remove it from the queue)
-			mRetryOnError.Add(128 + 12, false); //Ignore
-			mRetryOnError.Add(128 + 13, false); //Ignore
-			mRetryOnError.Add(128 + 16, true); //Retry (dont remove it from the queue)
-			mRetryOnError.Add(128 + 64, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_RX_OVERFLOW, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_TX_OVERFLOW, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_GEN_ERR, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_DEVRQ_ERR, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_DEVID_ERR, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_DATABLOCK_ERR, true); //Retry (dont remove it from the queue)
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_PAR_OUTOFRAN, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_DATA_ERR, false); //Ignore
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_RX_TIMEOUT, true); //Retry (dont remove it from the queue)
+			mRetryOnError.Add((byte)GlobalDefinitons.STAT_DEVICE_ERR, false); //Ignore
 		}
 		#endregion
 
@@ -118,11 +118,11 @@ namespace CutterProtocol2.Channel
 
 			Packet pck = new Packet(target, source, routeDir, 0, request, data);
 
-			AsyncDevicesSlot cs = new AsyncDevicesSlot(pck, timeout, retries, devs);
+			AsyncDevicesSlot slot = new AsyncDevicesSlot(pck, timeout, retries, devs);
 
 			// The slot is registered before the packet is pushed, so a reply that comes back at
 			// once can be matched to it.
-			if (!mSlotManager.AddSlot(mCommunication, cs))
+			if (!mSlotManager.AddSlot(mCommunication, slot))
 			{
 				return AsyncResult.SlotsFull;
 			}
@@ -180,9 +180,9 @@ namespace CutterProtocol2.Channel
 
 			Packet pck = new Packet(target, source, routeDir, 0, request, data);
 
-			AsyncHandlerSlot cs = new AsyncHandlerSlot(pck, timeout, retries, handler);
+			AsyncHandlerSlot slot = new AsyncHandlerSlot(pck, timeout, retries, handler);
 
-			if (!mSlotManager.AddSlot(mCommunication, cs))
+			if (!mSlotManager.AddSlot(mCommunication, slot))
 			{
 				return AsyncResult.SlotsFull;
 			}
@@ -233,10 +233,10 @@ namespace CutterProtocol2.Channel
 
 			Packet pck = new Packet(target, source, routeDir, 0, request, data);
 
-			NoRespSlot ca = new NoRespSlot(pck);
+			NoRespSlot slot = new NoRespSlot(pck);
 			// AddSlot's result is not checked here. The packet is pushed whether or not a slot was
 			// taken.
-			mSlotManager.AddSlot(mCommunication, ca);
+			mSlotManager.AddSlot(mCommunication, slot);
 
 			if (!mCommunication.PushPacket(pck))
 			{
@@ -301,14 +301,14 @@ namespace CutterProtocol2.Channel
 			resp = null;
 			Packet pck = new Packet(target, source, routeDir, 0, request, data);
 
-			SyncSlot gg = new SyncSlot(pck, timeout, retries);
+			SyncSlot slot = new SyncSlot(pck, timeout, retries);
 
 			if (!IsConnected)
 			{
 				return SyncResult.Disconnected;
 			}
 
-			if (!mSlotManager.AddSlot(mCommunication, gg))
+			if (!mSlotManager.AddSlot(mCommunication, slot))
 			{
 				return SyncResult.SlotsFull;
 			}
@@ -320,13 +320,13 @@ namespace CutterProtocol2.Channel
 
 			// Total wait covers the first send plus every retry. For example, a 200 ms timeout
 			// with 2 retries waits up to 600 ms before returning TimeOut.
-			if (!gg.Wait(TimeSpan.FromMilliseconds(timeout.TotalMilliseconds * (retries + 1))))
+			if (!slot.Wait(TimeSpan.FromMilliseconds(timeout.TotalMilliseconds * (retries + 1))))
 			{
 				return SyncResult.TimeOut;
 			}
 
-			resp = gg.GetResponse();
-			gg.Close();
+			resp = slot.GetResponse();
+			slot.Close();
 
 
 			return SyncResult.Ok;
@@ -393,12 +393,12 @@ namespace CutterProtocol2.Channel
 		{
 			lock (mDevices)
 			{
-				List<IDevice> devso = new List<IDevice>(mDevices.Count + 1);
+				List<IDevice> devs = new List<IDevice>(mDevices.Count + 1);
 				foreach (ushort devid in mDevices.Keys)
 				{
-					devso.AddRange(mDevices[devid]);
+					devs.AddRange(mDevices[devid]);
 				}
-				return devso.ToArray();
+				return devs.ToArray();
 			}
 		}
 		#endregion
@@ -441,14 +441,14 @@ namespace CutterProtocol2.Channel
 			// swap, the loop recombines against the new value.
 			add
 			{
-				RequestHandler origval = UnHandRequest;
+				RequestHandler origval = mUnhandledRequest;
 				RequestHandler prevval;
 				RequestHandler newval;
 				do
 				{
 					prevval = origval;
 					newval = (RequestHandler)Delegate.Combine(prevval, value);
-					origval = System.Threading.Interlocked.CompareExchange(ref UnHandRequest, newval, prevval);
+					origval = System.Threading.Interlocked.CompareExchange(ref mUnhandledRequest, newval, prevval);
 				}
 				while ((object)origval != (object)prevval);
 			}
@@ -456,14 +456,14 @@ namespace CutterProtocol2.Channel
 			// subscriber.
 			remove
 			{
-				RequestHandler origval = UnHandRequest;
+				RequestHandler origval = mUnhandledRequest;
 				RequestHandler prevval;
 				RequestHandler newval;
 				do
 				{
 					prevval = origval;
 					newval = (RequestHandler)Delegate.Remove(prevval, value);
-					origval = System.Threading.Interlocked.CompareExchange(ref UnHandRequest, newval, prevval);
+					origval = System.Threading.Interlocked.CompareExchange(ref mUnhandledRequest, newval, prevval);
 				}
 				while ((object)origval != (object)prevval);
 			}
@@ -475,27 +475,27 @@ namespace CutterProtocol2.Channel
 		{
 			add
 			{
-				ResponseHandler origval = GenResponse;
+				ResponseHandler origval = mUnhandledResponse;
 				ResponseHandler prevval;
 				ResponseHandler newval;
 				do
 				{
 					prevval = origval;
 					newval = (ResponseHandler)Delegate.Combine(prevval, value);
-					origval = System.Threading.Interlocked.CompareExchange(ref GenResponse, newval, prevval);
+					origval = System.Threading.Interlocked.CompareExchange(ref mUnhandledResponse, newval, prevval);
 				}
 				while ((object)origval != (object)prevval);
 			}
 			remove
 			{
-				ResponseHandler origval = GenResponse;
+				ResponseHandler origval = mUnhandledResponse;
 				ResponseHandler prevval;
 				ResponseHandler newval;
 				do
 				{
 					prevval = origval;
 					newval = (ResponseHandler)Delegate.Remove(prevval, value);
-					origval = System.Threading.Interlocked.CompareExchange(ref GenResponse, newval, prevval);
+					origval = System.Threading.Interlocked.CompareExchange(ref mUnhandledResponse, newval, prevval);
 				}
 				while ((object)origval != (object)prevval);
 			}
@@ -504,11 +504,11 @@ namespace CutterProtocol2.Channel
 		/// <summary>
 		/// Delegate for unhandled requests
 		/// </summary>
-		private RequestHandler UnHandRequest;
+		private RequestHandler mUnhandledRequest;
 		/// <summary>
 		/// Delegate for unhandled responses
 		/// </summary>
-		private ResponseHandler GenResponse;
+		private ResponseHandler mUnhandledResponse;
 
 
 		#endregion
@@ -573,13 +573,13 @@ namespace CutterProtocol2.Channel
 		private void OnInputError(ICommunication comm, PacketParsingError error, ushort device, byte id)
 		{
 			// Only corrupted or incomplete input is answered, and only when the flag allows it.
-			// The reply goes to the device and packet id reported by the parser, with request code
-			// 139.
+			// The reply goes to the device and packet id reported by the parser, with
+			// STAT_DATABLOCK_ERR.
 			if (error == PacketParsingError.CorruptedData || error == PacketParsingError.IncomleteData)
 			{
 				if ((mErrorPackets & ErrorResponses.Corrupted) != ErrorResponses.None)
 				{
-					mCommunication.PushPacket(new Packet(device, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, id, 139, null));
+					mCommunication.PushPacket(new Packet(device, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, id, (byte)GlobalDefinitons.STAT_DATABLOCK_ERR, null));
 				}
 			}
 		}
@@ -618,17 +618,17 @@ namespace CutterProtocol2.Channel
 			List<Packet> responses = new List<Packet>(2);
 
 			//Search for objects implementing this device
-			IDevice[] Ds = GetDevicesById(p.SourceDevice);
+			IDevice[] devs = GetDevicesById(p.SourceDevice);
 
 		
 
-			// Lookup is by the sender's address. UnHandRequest is consulted only when no device is
-			// registered for it. If devices exist but all return Unhandled, the result stays
+			// Lookup is by the sender's address. UnhandledRequest is consulted only when no device
+			// is registered for it. If devices exist but all return Unhandled, the result stays
 			// Unhandled.
-			if ((Ds != null) && (Ds.Length > 0))
+			if ((devs != null) && (devs.Length > 0))
 			{
 				//Handle it asking, first, the devices attached to this ID
-				handled = InvokeIncommingRequest(Ds, p, responses);
+				handled = InvokeIncommingRequest(devs, p, responses);
 			}
 			else
 			{
@@ -636,9 +636,9 @@ namespace CutterProtocol2.Channel
 				// request Unhandled.
 				try
 				{
-					if (UnHandRequest != null)
+					if (mUnhandledRequest != null)
 					{
-						handled = UnHandRequest(p, responses);
+						handled = mUnhandledRequest(p, responses);
 					}
 				}
 				catch { }
@@ -654,7 +654,7 @@ namespace CutterProtocol2.Channel
 				case ResponseType.DataError:
 					if ((mErrorPackets & ErrorResponses.DataError) != ErrorResponses.None)
 					{
-						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, 141, null));
+						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, (byte)GlobalDefinitons.STAT_DATA_ERR, null));
 					}
 					break;
 				// Only this case sends the packets collected by the handlers. Any packets added
@@ -668,13 +668,13 @@ namespace CutterProtocol2.Channel
 				case ResponseType.TimeOut:
 					if ((mErrorPackets & ErrorResponses.TimeOut) != ErrorResponses.None)
 					{
-						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, 144, null));
+						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, (byte)GlobalDefinitons.STAT_RX_TIMEOUT, null));
 					}
 					break;
 				case ResponseType.Unhandled:
 					if ((mErrorPackets & ErrorResponses.Unhandled) != ErrorResponses.None)
 					{
-						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, 137, null));
+						mCommunication.PushPacket(new Packet(p.SourceDevice, Defines.Address_PCIWantThisPacket, Defines.RouteFlags_OriginAndTerminationResponses, p.ID, (byte)GlobalDefinitons.STAT_DEVRQ_ERR, null));
 					}
 					break;
 				case ResponseType.DontResponse:
@@ -714,9 +714,9 @@ namespace CutterProtocol2.Channel
 				//Handle unprocessed responses...
 				try
 				{
-					if (GenResponse != null)
+					if (mUnhandledResponse != null)
 					{
-						GenResponse(p, null);
+						mUnhandledResponse(p, null);
 					}
 				}
 				catch { }
@@ -729,16 +729,16 @@ namespace CutterProtocol2.Channel
 		/// </summary>
 		protected IDevice[] GetDevicesById(ushort id)
 		{
-			IDevice[] Ds = null; //Found devices registered to handle this request
+			IDevice[] devs = null; //Found devices registered to handle this request
 			lock (mDevices)	//Find device
 			{
 				//Search for objects implementing this device
 				if (mDevices.ContainsKey(id))
 				{
-					Ds = mDevices[id].ToArray();
+					devs = mDevices[id].ToArray();
 				}
 			}
-			return Ds;
+			return devs;
 		}
 
 		/// <summary>
@@ -752,8 +752,7 @@ namespace CutterProtocol2.Channel
 			{
 				try
 				{
-					RequestHandler reqH = new RequestHandler(d.ProcessRequest);
-					ResponseType handled = reqH(req, resps);
+					ResponseType handled = d.ProcessRequest(req, resps);
 					if (handled != ResponseType.Unhandled)
 					{
 						return handled;

@@ -61,30 +61,28 @@ namespace CutterProtocol2.Serialization
 			{
 				throw new InvalidOperationException("CArray could be used only as a class member!");
 			}
-			object[] nfo = info.GetCustomAttributes(typeof(ArraySize), false);
-			if (nfo == null)
+			object[] attributes = info.GetCustomAttributes(typeof(ArraySize), false);
+			if (attributes == null)
 			{
 				throw new InvalidOperationException("CArray must have one ArraySize attribute!");
 			}
-			if (nfo.Length != 1)
+			if (attributes.Length != 1)
 			{
 				throw new InvalidOperationException("CArray must have one ArraySize attribute!");
 			}
-			ArraySize aSize = (ArraySize)nfo[0];
+			ArraySize aSize = (ArraySize)attributes[0];
 			if (typeof(string) == aSize.Type)
 			{
 				// size is field name
 				FieldInfo lenField = parent.GetType().GetField(aSize.Value.ToString());
 				if (lenField == null)
 				{
-					throw new ArgumentException(parent.GetType().Name.ToString() + " does not contain field called " + aSize.Value.ToString() + "!");
+					throw new ArgumentException(parent.GetType().Name + " does not contain field called " + aSize.Value.ToString() + "!");
 				}
 
 				// The named field must already hold its value, so it has to be declared and
 				// deserialized before this array.
-				object val = lenField.GetValue(parent);
-				IIntCastable len = (IIntCastable)val;
-				return len.ToInt();
+				return ((IIntCastable)lenField.GetValue(parent)).ToInt();
 			}
 			else if (typeof(int) == aSize.Type)
 			{
@@ -127,7 +125,7 @@ namespace CutterProtocol2.Serialization
 		}
 		public override int SetData(IDataField parent, FieldInfo info, byte[] data, int offset)
 		{
-			int me = offset;
+			int position = offset;
 			int len = GetLength(parent, info);
 
 			if (len >= 0)
@@ -141,9 +139,9 @@ namespace CutterProtocol2.Serialization
 				for (int i = 0; i < len; ++i)
 				{
 					mValue[i] = (T)typeof(T).GetConstructor(new Type[] { }).Invoke(new object[] { });
-					me += ((IDataField)mValue[i]).SetData(this, null, data, me);
+					position += ((IDataField)mValue[i]).SetData(this, null, data, position);
 				}
-				return me - offset;
+				return position - offset;
 			}
 			// Negative length: keep reading elements until one consumes zero bytes or throws,
 			// typically at the end of data.
@@ -153,10 +151,10 @@ namespace CutterProtocol2.Serialization
 				T nVal = (T)typeof(T).GetConstructor(new Type[] { }).Invoke(new object[] { });
 				try
 				{
-					int read = ((IDataField)nVal).SetData(this, null, data, me);
+					int read = ((IDataField)nVal).SetData(this, null, data, position);
 					if (read > 0)
 					{
-						me += read;
+						position += read;
 						val.Add(nVal);
 					}
 					else
@@ -171,7 +169,7 @@ namespace CutterProtocol2.Serialization
 			}
 
 			mValue = val.ToArray();
-			return me - offset;
+			return position - offset;
 		}
 	}
 }

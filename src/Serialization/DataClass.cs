@@ -31,10 +31,7 @@ namespace CutterProtocol2.Serialization
 				// fixed.
 				if (data == null)
 				{
-					Type type = fld.FieldType;
-					ConstructorInfo info2 = type.GetConstructor(new Type[0]);
-					object newVal = info2.Invoke(new object[0]);
-					data = (IDataField)newVal;
+					data = (IDataField)fld.FieldType.GetConstructor(new Type[0]).Invoke(new object[0]);
 				}
 
 				result.AddRange(data.GetData(this, fld));
@@ -54,11 +51,10 @@ namespace CutterProtocol2.Serialization
 					IDataField val = (IDataField)fld.GetValue(this);
 					if (val == null)
 					{
-						object val2 = fld.FieldType.GetConstructor(new Type[0]).Invoke(new object[0]);
-						val = (IDataField)val2;
+						val = (IDataField)fld.FieldType.GetConstructor(new Type[0]).Invoke(new object[0]);
 						// Stores the new instance so later fields, such as array lengths, can read
 						// it.
-						fld.SetValue(this, val2);
+						fld.SetValue(this, val);
 					}
 
 					length += val.SetData(this, fld, data, length);

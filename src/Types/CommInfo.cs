@@ -1,3 +1,5 @@
+using CutterProtocol2.Communication;
+
 namespace CutterProtocol2.Types
 {
 	/// <summary>
@@ -72,23 +74,23 @@ namespace CutterProtocol2.Types
 		/// Neither port name nor host selects a listener, a port name without host selects serial,
 		/// and a host selects a TCP client.
 		/// </summary>
-		public CutterProtocol2.Communication.Comm_Base CreateCommunication()
+		public Comm_Base CreateCommunication()
 		{
 			// A port name of null is the marker, so an empty string still counts as serial.
 			if (mComPort == null && mHost == null)
 			{
 				// TCP listener
-				return new CutterProtocol2.Communication.Comm_TCPListener(mPort);
+				return new Comm_TCPListener(mPort);
 			}
 			if (mHost == null)
 			{
 				// RS232
-				CutterProtocol2.Communication.Comm_RS232 ret = new CutterProtocol2.Communication.Comm_RS232(mComPort, mBaudRate, mParity, mDataBits, mStopBits);
+				Comm_RS232 ret = new Comm_RS232(mComPort, mBaudRate, mParity, mDataBits, mStopBits);
 				ret.HalfDuplex = mHalfDuplex;
 				return ret;
 			}
 			// TCP connection
-			return new CutterProtocol2.Communication.Comm_TCP(mHost, mPort);
+			return new Comm_TCP(mHost, mPort);
 		}
 
 		public override string ToString()

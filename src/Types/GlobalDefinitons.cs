@@ -31,11 +31,11 @@ namespace CutterProtocol2.Types
         STAT_DEVICE_ERR = 0xC0,
 
         //Requests
-        RQ_IS_READ_CFG = 0x61,
         /// <summary>
         /// Request codes here sit below 0x80, keeping them apart from status codes and letting a
         /// receiver tell a status byte from a request byte by the high bit.
         /// </summary>
+        RQ_IS_READ_CFG = 0x61,
         RQ_IS_WRITE_CFG = 0x62,
         RQ_IS_LOAD_CFG = 0x63,
         RQ_IS_SAVE_CFG = 0x64,

@@ -37,9 +37,9 @@ namespace CutterProtocol2.DeviceStandIn
 					Console.WriteLine("got  " + req);
 					Packet resp = null;
 					if (req.IsRequest && req.IsIdentification && req.Request == 2)
-						resp = req.MakeResponse(id, 0x80, name, true);
+						resp = req.MakeResponse(id, (byte)GlobalDefinitons.STAT_OK, name, true);
 					else if (req.IsRequest && (req.TargetDevice == id || req.IsBroadcast))
-						resp = req.MakeResponse(id, 0x80, req.Data);
+						resp = req.MakeResponse(id, (byte)GlobalDefinitons.STAT_OK, req.Data);
 
 					if (resp != null && client.PushPacket(resp))
 						Console.WriteLine("sent " + resp);

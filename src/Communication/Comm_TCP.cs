@@ -62,14 +62,13 @@ namespace CutterProtocol2.Communication {
                 State=ConnectionState.Disconnected;
             }
 
-            //Start the read loop
-            BeginRead();
+            // The listener starts the read loop once its handlers are hooked.
         }
         #endregion
 
         #region Socket IO
         //Start the read loop listening for data
-        private void BeginRead() {
+        internal void BeginRead() {
             try {
                 //Start receiving
                 mReadResult=mClient.Client.BeginReceive(mBuffer,0,mBuffer.Length,SocketFlags.None,mCallback,null);

@@ -178,13 +178,8 @@ namespace CutterProtocol2.Communication
 						// still removed via its Disconnected path.
 						mClients.Add(tcpClient);
 					}
-					// Reading starts in the client's constructor, so a packet may have come
-					// before the handlers were hooked.
-					if (tcpClient.PacketAvailable)
-						acc_PacketReceived(tcpClient);
-					// A client lost before its Disconnected handler was hooked is removed here.
-					if (!tcpClient.IsConnected)
-						acc_Disconnected(tcpClient);
+					// Reading starts only now, so every packet and a loss reach the handlers.
+					tcpClient.BeginRead();
 
 					try
 					{
